@@ -485,6 +485,10 @@ namespace Drawing
         }
         private void mainCanvas_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
+            if (this.nowDrawingLine == null)
+            {
+                return;
+            }
             this.lastPoint = Mouse.GetPosition(this.mainCanvas);
 
             Vector direction = nowDrawingLine.pointList[0] - this.lastPoint;
@@ -932,6 +936,7 @@ namespace Drawing
                     catch (Exception e)
                     {
                         System.Console.WriteLine(e.Message);
+                        throw;
                     }
                     if (drawAbortCheck())
                     {
@@ -1513,13 +1518,23 @@ namespace Drawing
 
             if (dialog.ShowDialog() == true)
             {
-                StreamReader sr = new StreamReader(dialog.FileName.ToString(), System.Text.Encoding.GetEncoding("UTF-8"), false);
-                string str = sr.ReadToEnd();
-                sr.Close();
-                List<DrawLineClass> drawLine = JsonConvert.DeserializeObject<List<DrawLineClass>>(str);
-                this.drawLines = drawLine;
-                this._undoIndex = 0;
-                this.updateGraph();
+                try
+                {
+                    StreamReader sr = new StreamReader(dialog.FileName.ToString(), System.Text.Encoding.GetEncoding("UTF-8"), false);
+                    string str = sr.ReadToEnd();
+                    sr.Close();
+                    List<DrawLineClass> drawLine = JsonConvert.DeserializeObject<List<DrawLineClass>>(str);
+                    if (drawLine == null)
+                    {
+                        throw new JsonException();
+                    }
+                    this.drawLines = drawLine;
+                    this._undoIndex = 0;
+                    this.updateGraph();
+                } catch (Exception)
+                {
+                    System.Windows.MessageBox.Show("ファイルの読み込みに失敗しました。", "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                }
             }
         }
 
