@@ -1111,13 +1111,13 @@ namespace Drawing
                             Point nxp = getDrawCoodinate(l.pointList[nx_k]);
                             if (isReserve)
                             {
-                                bool isOK = false;
-                                double alpha_x = bfp.X;
-                                double teta = nxp.X;
-                                double beta_x = bfp.Y;
-                                double beta_y = nxp.Y;
+                                bool isBackward = false;
+                                double tgX = bfp.X;
+                                double nextX = nxp.X;
+                                double tgY = bfp.Y;
+                                double nextY = nxp.Y;
                                 bfPos = new Point(gpos.X, gpos.Y);
-                                double diff_th = (Math.Atan2(beta_x - gpos.Y, alpha_x - gpos.X) - gpos.Dir) % (Math.PI * 2);
+                                double diff_th = (Math.Atan2(tgY - gpos.Y, tgX - gpos.X) - gpos.Dir) % (Math.PI * 2);
                                 if (Math.Abs(diff_th) > Math.PI)
                                 {
                                     if (diff_th < 0)
@@ -1131,7 +1131,7 @@ namespace Drawing
                                 }
                                 if (Math.Abs(diff_th) >= Math.PI / 2)
                                 {
-                                    isOK = true;
+                                    isBackward = true;
                                     if (MyMath.Sign(diff_th) > 0)
                                     {
                                         diff_th -= Math.PI;
@@ -1144,15 +1144,15 @@ namespace Drawing
                                 }
                                 MyMath.Sign(diff_th);
                                 waitUntilEndDrivePoint(0, diff_th, ref gpos, gpos.X, gpos.Y);
-                                double relx = hypot(new Point(gpos.X, gpos.Y), new Point(alpha_x, beta_x));
-                                if (isOK)
+                                double tgLen = hypot(new Point(gpos.X, gpos.Y), new Point(tgX, tgY));
+                                if (isBackward)
                                 {
-                                    relx = -relx;
+                                    tgLen = -tgLen;
                                 }
-                                waitUntilEndDrivePoint(relx, 0, ref gpos, alpha_x, beta_x);
-                                alpha_x = teta;
-                                beta_x = beta_y;
-                                Point vector = new Point(alpha_x - gpos.X, beta_x - gpos.Y);
+                                waitUntilEndDrivePoint(tgLen, 0, ref gpos, tgX, tgY);
+                                tgX = nextX;
+                                tgY = nextY;
+                                Point vector = new Point(tgX - gpos.X, tgY - gpos.Y);
                                 diff_th = (Math.Atan2(vector.Y, vector.X) - gpos.Dir) % (Math.PI * 2);
                                 if (Math.Abs(diff_th) > Math.PI)
                                 {
