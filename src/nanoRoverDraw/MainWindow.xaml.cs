@@ -1410,17 +1410,17 @@ namespace Drawing
 
             if (drawSec != null)
             {
-                TimeSpan suniter = TimeSpan.FromSeconds((double)drawSec);
-                String secuniter = "";
-                if (suniter.Minutes > 0)
+                TimeSpan drawTime = TimeSpan.FromSeconds((double)drawSec);
+                String drawTimeText = "";
+                if (drawTime.Minutes > 0)
                 {
-                    secuniter += suniter.Minutes + "分";
+                    drawTimeText += drawTime.Minutes + "分";
                 }
-                if (suniter.Seconds > 0)
+                if (drawTime.Seconds > 0)
                 {
-                    secuniter += suniter.Seconds + "秒";
+                    drawTimeText += drawTime.Seconds + "秒";
                 }
-                System.Windows.MessageBox.Show("書き込みが完了しました。この図形の描画時間は約"+secuniter+"です。", "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+                System.Windows.MessageBox.Show("書き込みが完了しました。この図形の描画時間は約"+drawTimeText+"です。", "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             }
         }
 
@@ -1450,13 +1450,13 @@ namespace Drawing
             ManagementClass mng = new ManagementClass("Win32_PnPEntity");
             foreach (ManagementObject obj in mng.GetInstances())
             {
-                String context = (string)obj.GetPropertyValue("Name");
-                System.Console.WriteLine(context);
-                if (!string.IsNullOrEmpty(context) && context.Contains("USB Serial Port (COM"))
+                String deviceName = (string)obj.GetPropertyValue("Name");
+                System.Console.WriteLine(deviceName);
+                if (!string.IsNullOrEmpty(deviceName) && deviceName.Contains("USB Serial Port (COM"))
                 {
                     foreach (var pn in portNames)
                     {
-                        if (context.Contains(pn))
+                        if (deviceName.Contains(pn))
                         {
                             tmpPortNames.Add(pn);
                             break;
