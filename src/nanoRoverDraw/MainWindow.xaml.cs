@@ -537,10 +537,10 @@ namespace Drawing
             this.mainCanvas.Children.Clear();
 
             GeometryDrawing lb = new GeometryDrawing();
-            LineGeometry small_t = new LineGeometry(new Point(0, GRID_SIZE), new Point(GRID_SIZE, GRID_SIZE));
+            LineGeometry small_x = new LineGeometry(new Point(0, GRID_SIZE), new Point(GRID_SIZE, GRID_SIZE));
             LineGeometry small_y = new LineGeometry(new Point(GRID_SIZE, 0), new Point(GRID_SIZE, GRID_SIZE));
             GeometryGroup mg = new GeometryGroup();
-            mg.Children.Add(small_t);
+            mg.Children.Add(small_x);
             mg.Children.Add(small_y);
 
             lb.Geometry = mg;
@@ -611,23 +611,23 @@ namespace Drawing
                 }
                 this.nowDrawingLine.pointList.Remove(nowPoint);
 
-                PathFigure XP = new PathFigure();
-                XP.Segments = new PathSegmentCollection();
-                XP.StartPoint = this.nowDrawingLine.pointList.Last();
+                PathFigure fig = new PathFigure();
+                fig.Segments = new PathSegmentCollection();
+                fig.StartPoint = this.nowDrawingLine.pointList.Last();
                 LineSegment seg = new LineSegment(lastPoint, true);
-                XP.Segments.Add(seg);
-                fc2.Add(XP);
+                fig.Segments.Add(seg);
+                fc2.Add(fig);
             }
             var myLine = new PathGeometry();
             myLine.Figures = fc2;
             myLine.Freeze();
 
-            var TP = new System.Windows.Shapes.Path();
-            TP.Stroke = Brushes.Black;
-            TP.StrokeThickness = 1;
-            TP.Data = myLine;
-            TP.Fill = Brushes.Transparent;
-            this.mainCanvas.Children.Add(TP);
+            var linePath = new System.Windows.Shapes.Path();
+            linePath.Stroke = Brushes.Black;
+            linePath.StrokeThickness = 1;
+            linePath.Data = myLine;
+            linePath.Fill = Brushes.Transparent;
+            this.mainCanvas.Children.Add(linePath);
 
             mainCanvas.ClipToBounds = true;
         }
@@ -674,8 +674,8 @@ namespace Drawing
             }
             else
             {
-                PathFigure XP = new PathFigure();
-                XP.Segments = new PathSegmentCollection();
+                PathFigure fig = new PathFigure();
+                fig.Segments = new PathSegmentCollection();
                 List<int> disCon = new List<int>();
                 double prevDir = Math.Atan2(l.pointList[1].Y - l.pointList[0].Y, l.pointList[1].X - l.pointList[0].X);
                 double prevx = l.pointList[0].X;
@@ -686,7 +686,7 @@ namespace Drawing
                 {
                     if (isOnce)
                     {
-                        XP.StartPoint = p;
+                        fig.StartPoint = p;
                         isOnce = false;
                         cnt++;
                         continue;
@@ -696,7 +696,7 @@ namespace Drawing
                     if (MyMath.Sign(diffTg) == 0 || Math.Abs(tgDir - prevDir) > Math.PI / 2)
                     {
                         LineSegment seg = new LineSegment(p, true);
-                        XP.Segments.Add(seg);
+                        fig.Segments.Add(seg);
                         if (Math.Abs(tgDir - prevDir) > Math.PI / 2)
                         {
                             disCon.Add(cnt);
@@ -709,7 +709,7 @@ namespace Drawing
                         double sizx = (radius * radius + med * med) / (radius);
 
                         ArcSegment seg = new ArcSegment(p, new Size(sizx, sizx), diffTg, false, diffTg > 0 ? SweepDirection.Clockwise : SweepDirection.Counterclockwise, true);
-                        XP.Segments.Add(seg);
+                        fig.Segments.Add(seg);
                     }
 
                     prevDir = Math.Atan2(p.Y - prevy, p.X - prevx);
@@ -719,10 +719,10 @@ namespace Drawing
                 }
                 if (isCache)
                 {
-                    l.myPathFigure = XP;
+                    l.myPathFigure = fig;
                     l.disContinuePointList = disCon;
                 }
-                return XP;
+                return fig;
             }
         }
         private void clear()
