@@ -838,8 +838,6 @@ namespace Drawing
             int encL, encR;
             lenDirToEncLR(len, tgDir, out encL, out encR);
             encToXYTH_Diff(encL, encR, ref gpos);
-            double desX = tX;
-            double desY = tY;
             double desTheta = gpos.Dir + tgDir;
             if (desTheta > Math.PI * 2.0)
             {
@@ -853,8 +851,8 @@ namespace Drawing
             gpos.X = gpos.diff.x;
             gpos.Y = gpos.diff.y;
             gpos.Dir = gpos.diff.th;
-            gpos.diff.x = desX - gpos.diff.x;
-            gpos.diff.y = desY - gpos.diff.y;
+            gpos.diff.x = tX - gpos.diff.x;
+            gpos.diff.y = tY - gpos.diff.y;
             gpos.diff.th = desTheta - gpos.diff.th;
 
             double cmdlen = Math.Sqrt(gpos.diff.x * gpos.diff.x + gpos.diff.y * gpos.diff.y);
@@ -1142,7 +1140,6 @@ namespace Drawing
                                     }
 
                                 }
-                                MyMath.Sign(diff_th);
                                 waitUntilEndDrivePoint(0, diff_th, ref gpos, gpos.X, gpos.Y);
                                 double tgLen = hypot(new Point(gpos.X, gpos.Y), new Point(tgX, tgY));
                                 if (isBackward)
@@ -1302,7 +1299,6 @@ namespace Drawing
                         }
 
                     }
-                    MyMath.Sign(desTheta);
                     waitUntilEndDrivePoint(0, desTheta, ref gpos, gpos.X, gpos.Y);
                     double retLen = hypot(new Point(gpos.X, gpos.Y), new Point(ret_x, ret_y));
                     if (isBack)
@@ -1329,9 +1325,8 @@ namespace Drawing
                     if (!String.IsNullOrEmpty(portName))
                     {
                         //接続を開始する
-                        string bportName = portName;
                         back_serialPort = new SerialPort();
-                        back_serialPort.PortName = bportName;
+                        back_serialPort.PortName = portName;
                         back_serialPort.BaudRate = 115200;
                         back_serialPort.DataBits = 8;
                         back_serialPort.Parity = Parity.None;
@@ -1500,7 +1495,7 @@ namespace Drawing
                 try
                 {
                     string json = JsonConvert.SerializeObject(this.displayedLines, Formatting.Indented);
-                    StreamWriter sw = new StreamWriter(dialog.FileName.ToString(), false, System.Text.Encoding.GetEncoding("UTF-8"));
+                    StreamWriter sw = new StreamWriter(dialog.FileName, false, System.Text.Encoding.GetEncoding("UTF-8"));
                     sw.Write(json);
                     sw.Close();
                 } catch (Exception)
@@ -1520,7 +1515,7 @@ namespace Drawing
             {
                 try
                 {
-                    StreamReader sr = new StreamReader(dialog.FileName.ToString(), System.Text.Encoding.GetEncoding("UTF-8"), false);
+                    StreamReader sr = new StreamReader(dialog.FileName, System.Text.Encoding.GetEncoding("UTF-8"), false);
                     string str = sr.ReadToEnd();
                     sr.Close();
                     List<DrawLineClass> drawLine = JsonConvert.DeserializeObject<List<DrawLineClass>>(str);
